@@ -99,15 +99,15 @@ namespace Ixvivan.Shell.Sqlserver
                     //构造参数
                     using (var cmd = new SqlCommand(Query, connection)
                     {
-                        CommandType = t1 == Sqlserver.CommandType.Query ? System.Data.CommandType.Text : System.Data.CommandType.StoredProcedure
+                        CommandType = t1 == Sqlserver.CommandType.text ? System.Data.CommandType.Text : System.Data.CommandType.StoredProcedure
                     })
                     {
                         //执行
                         connection.Open();
                         int result = cmd.ExecuteNonQuery();
-                        context.Log($"Execute.Rows: {result} Rows", LogLeve.Information, true);
+                        context.Log($"Execute.Rows: {result} Rows", LogLeve.Info, true);
                         stopwatch.Stop();
-                        context.Log($"Sqlserver.Execute.Timer: {stopwatch.ElapsedMilliseconds} ms", LogLeve.Information);
+                        context.Log($"Sqlserver.Execute.Timer: {stopwatch.ElapsedMilliseconds} ms", LogLeve.Info);
                     }
                 }
             }

@@ -67,7 +67,7 @@ namespace Ixvivan.Shell.Sqlserver
                 using (var connection = new SqlConnection(conStr))
                 {
                     using (var cmd = new SqlCommand(Query, connection) { 
-                        CommandType = t1 == Sqlserver.CommandType.Query ? System.Data.CommandType.Text : System.Data.CommandType.StoredProcedure
+                        CommandType = t1 == Sqlserver.CommandType.text ? System.Data.CommandType.Text : System.Data.CommandType.StoredProcedure
                     })
                     {
                         connection.Open();
@@ -75,7 +75,7 @@ namespace Ixvivan.Shell.Sqlserver
                         // ReadTo returns.
                         cmd.ExecuteReader().ReadTo(new Output(context.CurrentDirectory, OutFile, outType));
                         stopwatch.Stop();
-                        context.Log($"Sqlserver.Query.Timer: {stopwatch.ElapsedMilliseconds} ms", LogLeve.Information);
+                        context.Log($"Sqlserver.Query.Timer: {stopwatch.ElapsedMilliseconds} ms", LogLeve.Info);
                     }
                 }
             }
