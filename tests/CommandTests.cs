@@ -50,7 +50,7 @@ public class CommandTests : IDisposable
         return command.ExecuteScalar();
     }
 
-    private static string Columns(params string[] values) => string.Concat(Array.ConvertAll(values, v => v.PadRight(20) + "   ")) + "\n";
+    private static string Row(string separator, params string[] values) => string.Concat(Array.ConvertAll(values, v => v.PadRight(20) + separator)) + "\n";
 
     [Fact]
     public void Set_keeps_a_bare_or_named_connection_string()
@@ -80,7 +80,7 @@ public class CommandTests : IDisposable
     {
         var output = Run("set \"" + connection + "\"", "query \"select * from t\"");
 
-        Assert.StartsWith(Columns("id", "name") + Columns("1", "ab") + Columns("2", "") + "Info: Sqlserver.Query.Timer: ", output);
+        Assert.StartsWith(Row("   ", "id", "name") + Row("   ", "1", "ab") + Row("   ", "2", "") + "Info: Sqlserver.Query.Timer: ", output);
     }
 
     [Fact]
@@ -88,7 +88,7 @@ public class CommandTests : IDisposable
     {
         Run("set \"" + connection + "\"", "query \"select * from t\" -o out -f 1", "query \"select * from t\" -o out -f 1");
 
-        var rows = string.Concat(Array.ConvertAll(new[] { "id,name", "1,ab", "2," }, row => string.Join(",", Array.ConvertAll(row.Split(','), v => v.PadRight(20))) + ",\n"));
+        var rows = Row(",", "id", "name") + Row(",", "1", "ab") + Row(",", "2", "");
         Assert.Equal(rows + rows, File.ReadAllText(Path.Combine(directory, "out.csv")));
     }
 
@@ -98,7 +98,7 @@ public class CommandTests : IDisposable
         var output = Run("set \"" + connection + "\"", "exc \"create procedure p_names as select name from t\"", "query p_names -t 1",
             "exc \"create proc p_clear as delete from t\"", "exc p_clear -t 1");
 
-        Assert.Contains(Columns("name") + Columns("ab") + Columns(""), output);
+        Assert.Contains(Row("   ", "name") + Row("   ", "ab") + Row("   ", ""), output);
         Assert.Contains("Info: Execute.Rows: 2 Rows\n", output);
         Assert.Equal(0L, Sqlite("select count(*) from t"));
     }

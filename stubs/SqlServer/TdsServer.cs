@@ -61,16 +61,16 @@ namespace SqlServerStandIn
                 {
                     var (type, message) = Receive(stream);
                     var reply = new Reply();
+                    // Batches and RPCs begin with ALL_HEADERS, whose first field is its own length.
+                    var start = type == 0x01 || type == 0x03 ? BitConverter.ToInt32(message, 0) : 0;
                     switch (type)
                     {
                         case 0x12: reply.PreLogin(); break;
                         case 0x10: reply.LoginAck(); break;
                         case 0x06: reply.Done(0x20, 0, 0); break;
-                        case 0x01:
-                            Batch(reply, Encoding.Unicode.GetString(message, Headers(message), message.Length - Headers(message)));
-                            break;
+                        case 0x01: Batch(reply, Encoding.Unicode.GetString(message, start, message.Length - start)); break;
                         case 0x03:
-                            var name = Encoding.Unicode.GetString(message, Headers(message) + 2, BitConverter.ToUInt16(message, Headers(message)) * 2);
+                            var name = Encoding.Unicode.GetString(message, start + 2, BitConverter.ToUInt16(message, start) * 2);
                             if (procedures.TryGetValue(name, out var body))
                                 Run(reply, body);
                             else
@@ -103,9 +103,6 @@ namespace SqlServerStandIn
             while ((header[1] & 0x01) == 0);
             return (header[0], message.ToArray());
         }
-
-        // The length of ALL_HEADERS, which begins batches and RPCs and counts itself.
-        private static int Headers(byte[] message) => BitConverter.ToInt32(message, 0);
 
         private void Batch(Reply reply, string sql)
         {
