@@ -16,12 +16,14 @@ using SqlServerStandIn;
 public class CommandTests : IDisposable
 {
     private readonly string directory = Directory.CreateTempSubdirectory().FullName;
+    private readonly string file;
     private readonly string connection;
     private readonly Shell shell = new Shell(new Startup());
 
     public CommandTests()
     {
-        var port = new TdsServer(Path.Combine(directory, "demo.db")).Start(0);
+        file = Path.Combine(directory, "demo.db");
+        var port = new TdsServer(file).Start(0);
         connection = "Server=127.0.0.1," + port + ";Database=demo;User Id=sa;Password=x;Encrypt=False";
         shell.CurrentDirectory = directory;
         Sqlite("create table t (id int, name nvarchar(20)); insert into t values (1, 'ab'); insert into t values (2, null)");
@@ -43,7 +45,7 @@ public class CommandTests : IDisposable
 
     private object Sqlite(string sql)
     {
-        using var database = new SqliteConnection("Data Source=" + Path.Combine(directory, "demo.db"));
+        using var database = new SqliteConnection("Data Source=" + file);
         database.Open();
         using var command = database.CreateCommand();
         command.CommandText = sql;

@@ -20,7 +20,7 @@ namespace SqlServerStandIn
     public class TdsServer
     {
         // The DONE token's current command for the statements whose rows affected are counted.
-        private static readonly Dictionary<string, ushort> Counted = new Dictionary<string, ushort>
+        private static readonly Dictionary<string, ushort> Counted = new Dictionary<string, ushort>(StringComparer.OrdinalIgnoreCase)
         {
             ["insert"] = 0xC3, ["delete"] = 0xC4, ["update"] = 0xC5,
         };
@@ -153,10 +153,9 @@ namespace SqlServerStandIn
                             return;
                         }
 
-                        var verb = Regex.Match(raw.sqlite3_sql(statement).utf8_to_string(), @"^(?:\s|--.*|/\*[\s\S]*?\*/)*(\w+)").Groups[1].Value.ToLowerInvariant();
                         if (columns > 0)
                             reply.Done(0x10, 0xC1, rows);
-                        else if (Counted.TryGetValue(verb, out var command))
+                        else if (Counted.TryGetValue(Regex.Match(raw.sqlite3_sql(statement).utf8_to_string(), @"^(?:\s|--.*|/\*[\s\S]*?\*/)*(\w+)").Groups[1].Value, out var command))
                             reply.Done(0x10, command, raw.sqlite3_changes(db));
                         else
                             reply.Done(0, 0, 0);
