@@ -36,6 +36,9 @@ namespace Ixvivan.Shell.Sqlserver
                 // accumulate.
                 writer = new StreamWriter(path, true, Encoding.UTF8);
             }
+            // Only a file writer is disposed, also when a read or write throws; Console.Out stays
+            // open.
+            using var file = writer == System.Console.Out ? null : writer;
 
             for (int i = 0; i < reader.FieldCount; i++)
             {
@@ -65,8 +68,6 @@ namespace Ixvivan.Shell.Sqlserver
                 writer.WriteLine();
             }
             writer.Flush();
-            // Disposing here also disposes Console.Out when no file was chosen.
-            writer.Dispose();
         }
         public static async Task ReadToAsync(this DbDataReader reader, Output output)
         {
@@ -88,6 +89,7 @@ namespace Ixvivan.Shell.Sqlserver
 
                 writer = new StreamWriter(path, true, Encoding.UTF8);
             }
+            await using var file = writer == System.Console.Out ? null : writer;
 
             for (int i = 0; i < reader.FieldCount; i++)
             {
@@ -115,7 +117,6 @@ namespace Ixvivan.Shell.Sqlserver
             }
 
             await writer.FlushAsync();
-            await writer.DisposeAsync();
 
         }
     }

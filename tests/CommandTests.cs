@@ -36,7 +36,7 @@ public class CommandTests : IDisposable
     /// </summary>
     private string Run(params string[] lines)
     {
-        var output = new KeptOpenWriter();
+        var output = new StringWriter();
         Console.SetOut(output);
         foreach (var line in lines)
             shell.Run(line);
@@ -130,15 +130,5 @@ public class CommandTests : IDisposable
         Assert.Equal(error, Run(line));
         Assert.Equal(connection, Assert.Single(shell.Sessions).Value);
         Assert.Equal(2L, Sqlite("select count(*) from t"));
-    }
-
-    /// <summary>
-    /// The query disposes Console.Out after printing, so the captured console must outlive that.
-    /// </summary>
-    private class KeptOpenWriter : StringWriter
-    {
-        protected override void Dispose(bool disposing)
-        {
-        }
     }
 }
