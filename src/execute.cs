@@ -44,9 +44,7 @@ namespace Ixvivan.Shell.Sqlserver
                     return;
                 }
 
-                // The file is opened with read-write access, so a read-only file fails here even
-                // though it is only read.
-                using (var fs = new FileStream(filePath, FileMode.Open, FileAccess.ReadWrite))
+                using (var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read))
                 {
                     using (var sr = new StreamReader(fs))
                     {
