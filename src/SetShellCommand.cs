@@ -65,9 +65,12 @@ namespace Ixvivan.Shell.Sqlserver
                     Add(context, names, configuration.GetConnectionString(names));
 
                     // The built configuration is kept in the session under "Configuration",
-                    // replacing any earlier one.
+                    // replacing and disposing any earlier one, so its file watcher stops.
                     if (context.Sessions.ContainsKey("Configuration"))
+                    {
+                        (context.Sessions["Configuration"] as IDisposable)?.Dispose();
                         context.Sessions["Configuration"] = configuration;
+                    }
                     else
                         context.Sessions.Add("Configuration", configuration);
 
