@@ -14,7 +14,7 @@ namespace Ixvivan.Shell.Sqlserver
         public static void ReadTo(this DbDataReader reader, Output output)
         {
             TextWriter writer = System.Console.Out;
-            var sprator = "   ";
+            var separator = "   ";
             if (!string.IsNullOrEmpty(output.name) && !output.name.Equals("0"))
             {
                 var path = output.name;
@@ -25,7 +25,7 @@ namespace Ixvivan.Shell.Sqlserver
                 var ext = tf == ToFormat.text ? "txt" : "csv";
 
                 if (tf == ToFormat.csv)
-                    sprator = ",";
+                    separator = ",";
 
                 // Only relative names get the extension added; a rooted path is used exactly as
                 // typed.
@@ -48,7 +48,7 @@ namespace Ixvivan.Shell.Sqlserver
                 value = value.Length > 20 ? value.Substring(0, 20) : value;
 
                 writer.Write(value.PadRight(20, ' '));
-                writer.Write(sprator);
+                writer.Write(separator);
             }
             writer.WriteLine();
 
@@ -62,7 +62,7 @@ namespace Ixvivan.Shell.Sqlserver
                     value = value.Length > 20 ? value.Substring(0, 20) : value;
 
                     writer.Write(value.PadRight(20, ' '));
-                    writer.Write(sprator);
+                    writer.Write(separator);
                 }
 
                 writer.WriteLine();
@@ -72,7 +72,7 @@ namespace Ixvivan.Shell.Sqlserver
         public static async Task ReadToAsync(this DbDataReader reader, Output output)
         {
             TextWriter writer = System.Console.Out;
-            var sprator = "   ";
+            var separator = "   ";
 
             if (!string.IsNullOrEmpty(output.name) && !output.name.Equals("0"))
             {
@@ -82,7 +82,7 @@ namespace Ixvivan.Shell.Sqlserver
                 var ext = tf == ToFormat.text ? "txt" : "csv";
 
                 if (tf == ToFormat.csv)
-                    sprator = ",";
+                    separator = ",";
 
                 if (!Path.IsPathRooted(output.name))
                     path = Path.Combine(output.current, output.name + (string.IsNullOrEmpty(Path.GetExtension(output.name)) ? "." + ext : ""));
@@ -97,7 +97,7 @@ namespace Ixvivan.Shell.Sqlserver
                 value = value.Length > 20 ? value.Substring(0, 20) : value;
 
                 await writer.WriteAsync(value.PadRight(20, ' '));
-                await writer.WriteAsync(sprator);
+                await writer.WriteAsync(separator);
 
             }
             await writer.WriteLineAsync();
@@ -110,7 +110,7 @@ namespace Ixvivan.Shell.Sqlserver
                     value = value.Length > 20 ? value.Substring(0, 20) : value;
 
                     await writer.WriteAsync(value.PadRight(20, ' '));
-                    await writer.WriteAsync(sprator);
+                    await writer.WriteAsync(separator);
                 }
 
                 await writer.WriteLineAsync();
