@@ -86,7 +86,7 @@ namespace Ixvivan.Shell.Sqlserver
             try
             {
                 //CommandType
-                System.Enum.TryParse<CommandType>(CommandType, out var t1);
+                System.Enum.TryParse<CommandType>(CommandType, out var cmt);
                 //计时器
                 var stopwatch = new Stopwatch();
                 // Timing starts before the connection is opened, so the logged milliseconds
@@ -97,7 +97,7 @@ namespace Ixvivan.Shell.Sqlserver
                     //构造参数
                     using (var cmd = new SqlCommand(Query, connection)
                     {
-                        CommandType = t1 == Sqlserver.CommandType.text ? System.Data.CommandType.Text : System.Data.CommandType.StoredProcedure
+                        CommandType = cmt == Sqlserver.CommandType.text ? System.Data.CommandType.Text : System.Data.CommandType.StoredProcedure
                     })
                     {
                         //执行

@@ -60,14 +60,14 @@ namespace Ixvivan.Shell.Sqlserver
             try
             {
                 //CommandType
-                System.Enum.TryParse<CommandType>(CommandType, out var t1);
+                System.Enum.TryParse<CommandType>(CommandType, out var cmt);
 
                 var stopwatch = new Stopwatch();
                 stopwatch.Start();
                 using (var connection = new SqlConnection(conStr))
                 {
                     using (var cmd = new SqlCommand(Query, connection) { 
-                        CommandType = t1 == Sqlserver.CommandType.text ? System.Data.CommandType.Text : System.Data.CommandType.StoredProcedure
+                        CommandType = cmt == Sqlserver.CommandType.text ? System.Data.CommandType.Text : System.Data.CommandType.StoredProcedure
                     })
                     {
                         connection.Open();
