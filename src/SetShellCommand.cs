@@ -22,7 +22,7 @@ namespace Ixvivan.Shell.Sqlserver
         {
             ReadOnlyDictionary<string, object> args = context.Parameters;
 
-            var (configFile, connectString, names) = (args.GetString("-f"), args.GetString("-c"), args.GetString("-n") ?? "DbConnection");
+            var (configFile, connectString, name) = (args.GetString("-f"), args.GetString("-c"), args.GetString("-n") ?? "DbConnection");
 
             // With no arguments at all the appsettings.json in the working directory is used, and
             // its absence is an error.
@@ -42,11 +42,11 @@ namespace Ixvivan.Shell.Sqlserver
             if (string.IsNullOrEmpty(configFile) && string.IsNullOrEmpty(connectString))
             {
                 var value = args.Keys.First();
-                Add(context, names, value.Trim().TrimStart('"').TrimEnd('"'));
+                Add(context, name, value.Trim().TrimStart('"').TrimEnd('"'));
             }
             else if (!string.IsNullOrEmpty(connectString))
             {
-                Add(context, names, connectString);
+                Add(context, name, connectString);
             }
             else if (!string.IsNullOrEmpty(configFile))
             {
@@ -62,7 +62,7 @@ namespace Ixvivan.Shell.Sqlserver
 
                     // GetConnectionString reads the ConnectionStrings section entry with this
                     // name, so -n selects the entry as well as the session key.
-                    Add(context, names, configuration.GetConnectionString(names));
+                    Add(context, name, configuration.GetConnectionString(name));
 
                     // The built configuration is kept in the session under "Configuration",
                     // replacing and disposing any earlier one, so its file watcher stops.
@@ -74,7 +74,7 @@ namespace Ixvivan.Shell.Sqlserver
                     else
                         context.Sessions.Add("Configuration", configuration);
 
-                    context.Log("配置成功:" + context.Sessions.GetString(names), LogLeve.Success);
+                    context.Log("配置成功:" + context.Sessions.GetString(name), LogLeve.Success);
                 }
                 catch (Exception err)
                 {
